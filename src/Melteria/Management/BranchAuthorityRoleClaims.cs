@@ -1,0 +1,71 @@
+using System;
+using System.Linq;
+using System.Security.Principal;
+using System.Threading.Tasks;
+using EvviRel.BranchAuthority.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.DependencyInjection;
+using Volo.Abp.Security.Claims;
+
+namespace Melteria.Management;
+
+/// <summary>
+/// Replaces the identity's role claims with the user's roles in the current branch, falling back to
+/// the "BranchId" claim when no branch is available.
+/// </summary>
+public class BranchAuthorityRoleClaims : IAbpDynamicClaimsPrincipalContributor, ITransientDependency
+{
+  public async Task ContributeAsync(AbpClaimsPrincipalContributorContext context)
+  {
+    if (context.ServiceProvider.GetService<ICurrentAuthorityBranch>() is not null)
+    {
+      var currentAuthorityBranch = context.ServiceProvider.GetService<ICurrentAuthorityBranch>();
+      var branchId = currentAuthorityBranch.Id;
+      string[] roles;
+      var identity = context.ClaimsPrincipal.Identities.FirstOrDefault();
+
+      if (!currentAuthorityBranch.IsAvailable)
+      {
+        // Without an available branch, the branch comes from the "BranchId" claim; an unparsable
+        // or absent claim leaves the original Id.
+        if (System.Guid.TryParse(identity.Claims.FirstOrDefault(x => x.Type == "BranchId")?.Value, out var g))
+        {
+          branchId = g;
+        };
+      };
+      if (!branchId.HasValue)
+      {
+        return;
+      };
+
+
+      var repo = context.GetRequiredService<IBranchAuthorityStore>();
+      roles = await repo.GetUserBranchRolesAsync(identity.FindUserId().Value, branchId.Value);
+
+
+      // A branch administrator in the empty branch with no branch roles returns here, keeping the
+      // existing role claims.
+      if (branchId == Guid.Empty)
+      {
+        if (BranchAuthorityAdmin.IsAdmin(identity?.FindFirst(AbpClaimTypes.UserName)?.Value))
+        {
+          if (roles is null || roles is not null && roles.Count() == 0)
+          {
+            return;
+          };
+        };
+      };
+
+      // All role claims are cleared first, so only branch roles remain.
+      identity.RemoveAll("http://schemas.microsoft.com/ws/2008/06/identity/claims/role");
+
+      // Distinct keeps duplicate roles from adding repeated claims.
+      foreach (var role in roles.Distinct())
+      {
+        identity.AddClaim(new System.Security.Claims.Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", role));
+      };
+
+    };
+
+  }
+}

@@ -1,0 +1,36 @@
+using System.Linq;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using EvviRel.BranchAuthority.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.DependencyInjection;
+using Volo.Abp.Security.Claims;
+
+namespace Melteria.Management;
+
+/// <summary>
+/// Writes the current branch Id into a single "BranchId" claim on the first identity.
+/// </summary>
+public class DynamicBranchClaims : IAbpDynamicClaimsPrincipalContributor, ITransientDependency
+{
+  public Task ContributeAsync(AbpClaimsPrincipalContributorContext context)
+  {
+    if (context.ServiceProvider.GetService<ICurrentAuthorityBranch>() is not null)
+    {
+      var holder = context.ClaimsPrincipal
+                                     .Identities.FirstOrDefault();
+
+      var branchId = context.ServiceProvider
+                            .GetService<ICurrentAuthorityBranch>().Id;
+
+      // Removing the old claim first keeps exactly one "BranchId" claim, so the later lookup by
+      // FindFirst or FirstOrDefault sees the current branch.
+      holder.TryRemoveClaim(holder.FindFirst("BranchId"));
+
+      // A null Id becomes an empty claim value, which does not parse as a Guid.
+      holder.AddClaim(new Claim("BranchId", context.ServiceProvider.GetRequiredService<ICurrentAuthorityBranch>().Id.ToString()));
+    };
+
+    return Task.CompletedTask;
+  }
+}
