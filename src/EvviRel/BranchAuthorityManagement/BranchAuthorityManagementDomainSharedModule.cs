@@ -1,0 +1,8 @@
+using Volo.Abp.Modularity;
+
+namespace EvviRel.BranchAuthorityManagement
+{
+  public class BranchAuthorityManagementDomainSharedModule : AbpModule
+  {
+  }
+}
