@@ -14,8 +14,8 @@ namespace Volo.Abp.Security.Claims
 {
     public static class AbpClaimTypes
     {
-        public static string UserName { get; set; } = ClaimTypes.Name;
-        public static string UserId { get; set; } = ClaimTypes.NameIdentifier;
+        public static string UserName { get; } = ClaimTypes.Name;
+        public static string UserId { get; } = ClaimTypes.NameIdentifier;
     }
 
     public interface IAbpDynamicClaimsPrincipalContributor

@@ -6,7 +6,7 @@ namespace EvviRel.BranchAuthority.Abstractions;
 /// </summary>
 public class BranchAuthorityConfigurationCacheItem
 {
-    public BranchAuthorityConfiguration? Value { get; set; }
+    public BranchAuthorityConfiguration? Value { get; }
 
     public BranchAuthorityConfigurationCacheItem(BranchAuthorityConfiguration? value)
     {
