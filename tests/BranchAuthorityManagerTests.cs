@@ -40,8 +40,8 @@ public class BranchAuthorityManagerTests : ModuleTestBase
         await Manager.UpdateAuthorityBranchAsync(missingId, "New", false, null);
 
         var branches = await Get<IRepository<AuthorityBranch, Guid>>().GetListAsync();
-        Assert.Equal(new[] { ("Head office", false), ("New", false) },
-            branches.OrderBy(b => b.Name).Select(b => (b.Name, b.IsActive)));
+        Assert.Equal(new[] { ("Head office", "HEAD OFFICE", false), ("New", "NEW", false) },
+            branches.OrderBy(b => b.Name).Select(b => (b.Name, b.NormalizedName, b.IsActive)));
         Assert.Contains(branches, b => b.Id == missingId);
     }
 

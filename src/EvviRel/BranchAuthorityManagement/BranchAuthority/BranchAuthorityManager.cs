@@ -83,6 +83,7 @@ public class BranchAuthorityManager : DomainService, IBranchAuthorityManager
             await AuthorityBranchRepository.InsertAsync(authorityBranch);
         }
         authorityBranch.SetName(name);
+        authorityBranch.SetNormalizedName(name.ToUpperInvariant());
         if (isActive)
         {
             authorityBranch.Activate();
