@@ -1,7 +1,9 @@
 // Stand-in for Volo.Abp.DistributedLocking.Abstractions, which NuGet does not serve here: an
-// in-process lock per name that is refused (null) while another holder has that name.
+// in-process lock per name that waits up to the timeout and is refused (null) while another holder
+// keeps that name longer.
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using System.Threading.Tasks;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Modularity;
@@ -10,24 +12,25 @@ namespace Volo.Abp.DistributedLocking;
 
 public interface IAbpDistributedLock
 {
-    Task<IAsyncDisposable?> TryAcquireAsync(string name);
+    Task<IAsyncDisposable?> TryAcquireAsync(string name, TimeSpan timeout = default);
 }
 
 public class LocalAbpDistributedLock : IAbpDistributedLock, ISingletonDependency
 {
-    private readonly ConcurrentDictionary<string, bool> _heldNames = new();
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = new();
 
-    public Task<IAsyncDisposable?> TryAcquireAsync(string name)
+    public async Task<IAsyncDisposable?> TryAcquireAsync(string name, TimeSpan timeout = default)
     {
-        if (!_heldNames.TryAdd(name, true))
+        var semaphore = _locks.GetOrAdd(name, _ => new SemaphoreSlim(1, 1));
+        if (!await semaphore.WaitAsync(timeout))
         {
-            return Task.FromResult<IAsyncDisposable?>(null);
+            return null;
         }
-        return Task.FromResult<IAsyncDisposable?>(new AsyncDisposeFunc(() =>
+        return new AsyncDisposeFunc(() =>
         {
-            _heldNames.TryRemove(name, out _);
+            semaphore.Release();
             return Task.CompletedTask;
-        }));
+        });
     }
 }
 

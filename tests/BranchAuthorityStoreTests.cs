@@ -25,15 +25,20 @@ public class BranchAuthorityStoreTests : ModuleTestBase
     }
 
     [Fact]
-    public async Task FindAsync_fails_while_the_lock_is_held_and_without_id_or_name()
+    public async Task FindAsync_waits_for_a_held_lock_and_fails_while_it_stays_held_or_without_id_or_name()
     {
-        await CreateBranchAsync("North");
+        var id = await CreateBranchAsync("North");
+        var distributedLock = Get<IAbpDistributedLock>();
+        var key = BranchAuthorityConfigurationCacheItem.CalculateCacheKey(null, "NORTH");
 
-        await using (await Get<IAbpDistributedLock>().TryAcquireAsync(BranchAuthorityConfigurationCacheItem.CalculateCacheKey(null, "NORTH")))
+        await using (await distributedLock.TryAcquireAsync(key))
         {
             await Assert.ThrowsAsync<AbpException>(() => Store.FindAsync("north"));
         }
-        Assert.NotNull(await Store.FindAsync("north"));
+        var handle = await distributedLock.TryAcquireAsync(key);
+        var lookup = Store.FindAsync("north");
+        await handle!.DisposeAsync();
+        Assert.Equal(id, (await lookup).Id);
         await Assert.ThrowsAsync<AbpException>(() => Store.FindAsync(" "));
     }
 

@@ -267,9 +267,9 @@ namespace EvviRel.BranchAuthorityManagement
             if (cacheItem?.Value != null) return cacheItem;
 
             // The lock is keyed by the cache key, so concurrent misses for the same branch are
-            // serialized. If the lock cannot be acquired, the call fails instead of reading the
-            // repository without it.
-            await using var handle = await _distributedLock.TryAcquireAsync(cacheKey);
+            // serialized: a caller waits up to five seconds for the lock. If the lock cannot be
+            // acquired by then, the call fails instead of reading the repository without it.
+            await using var handle = await _distributedLock.TryAcquireAsync(cacheKey, TimeSpan.FromSeconds(5));
             if (handle == null)
             {
                 throw new AbpException("cannot acquire cache lock.");
