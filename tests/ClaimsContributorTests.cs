@@ -53,6 +53,11 @@ public class ClaimsContributorTests : ModuleTestBase
         using (Get<CurrentAuthorityBranch>().Change(north))
         {
             Assert.Equal(new[] { "Clerk" }, await RolesAfterAsync(Principal(userId, "bob", new Claim("BranchId", south.ToString()))));
+            Assert.Equal(new[] { "Guest" }, await RolesAfterAsync(new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Role, "Guest") }))));
+        }
+        using (Get<CurrentAuthorityBranch>().Change(Guid.NewGuid()))
+        {
+            Assert.Empty(await RolesAfterAsync(Principal(userId, "bob")));
         }
         Assert.Equal(new[] { "Auditor" }, await RolesAfterAsync(Principal(userId, "bob", new Claim("BranchId", south.ToString()))));
         Assert.Equal(new[] { "Guest" }, await RolesAfterAsync(Principal(userId, "bob")));

@@ -33,7 +33,8 @@ public class BranchAuthorityRoleClaims : IAbpDynamicClaimsPrincipalContributor, 
           branchId = g;
         };
       };
-      if (!branchId.HasValue)
+      // Without a branch or a user id (a client's token) the role claims stay as they are.
+      if (!branchId.HasValue || identity.FindUserId() is null)
       {
         return;
       };
@@ -59,8 +60,9 @@ public class BranchAuthorityRoleClaims : IAbpDynamicClaimsPrincipalContributor, 
       // All role claims are cleared first, so only branch roles remain.
       identity.RemoveAll("http://schemas.microsoft.com/ws/2008/06/identity/claims/role");
 
-      // Distinct keeps duplicate roles from adding repeated claims.
-      foreach (var role in roles.Distinct())
+      // Distinct keeps duplicate roles from adding repeated claims. A user with no entry for the
+      // branch gets no role claims.
+      foreach (var role in roles?.Distinct() ?? Enumerable.Empty<string>())
       {
         identity.AddClaim(new System.Security.Claims.Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", role));
       };
