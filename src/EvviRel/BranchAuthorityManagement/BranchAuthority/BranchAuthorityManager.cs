@@ -51,14 +51,14 @@ public class BranchAuthorityManager : DomainService, IBranchAuthorityManager
         // the roles of the first such entry and is never marked as default. Example: args for A
         // (apply-to-all, roles [x]) and B, with stored branches A, B, C and D. C and D are added
         // with [x].
-        if (userAuthorityBranchConfigurations.Any(x => x.ApplyToAllBranches) is true)
+        if (userAuthorityBranchConfigurations.Any(x => x.ApplyToAllBranches))
         {
-            UserAuthorityBranchConfigurationArgs? apllytoAllCnfiguration = userAuthorityBranchConfigurations.Find(x => x.ApplyToAllBranches);
-              List<Guid> selectedAuthorityBranchId = userAuthorityBranchConfigurations.Select(x => x.AuthorityBranchId).ToList();
+            UserAuthorityBranchConfigurationArgs? applyToAllConfiguration = userAuthorityBranchConfigurations.Find(x => x.ApplyToAllBranches);
+            List<Guid> selectedAuthorityBranchIds = userAuthorityBranchConfigurations.Select(x => x.AuthorityBranchId).ToList();
             // Inactive branches are not filtered out, so they receive the roles too.
-            var extraBranches = (await AuthorityBranchRepository.GetQueryableAsync()).Where(x => !selectedAuthorityBranchId.Contains(x.Id))
+            var extraBranches = (await AuthorityBranchRepository.GetQueryableAsync()).Where(x => !selectedAuthorityBranchIds.Contains(x.Id))
                 .Select(x => x.Id).ToList();
-            userAuthorityBranchConfigurationList.AddRange(extraBranches.Select(x => new UserAuthorityBranchConfiguration(x, apllytoAllCnfiguration!.Roles, false)).ToList());
+            userAuthorityBranchConfigurationList.AddRange(extraBranches.Select(x => new UserAuthorityBranchConfiguration(x, applyToAllConfiguration!.Roles, false)).ToList());
         }
         // Replaces the user's whole configuration set, so branches missing from the arguments lose
         // their roles.
