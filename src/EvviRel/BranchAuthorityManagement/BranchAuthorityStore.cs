@@ -117,9 +117,8 @@ namespace EvviRel.BranchAuthorityManagement
                 return new Dictionary<Guid, string>();
 
             // Load active branches
-            var roles = (await AuthorityBranchRepository.GetListAsync(x => userAuthorityBranchIds.Contains(x.Id) && x.IsActive))
+            return (await AuthorityBranchRepository.GetListAsync(x => userAuthorityBranchIds.Contains(x.Id) && x.IsActive))
                 .ToDictionary(b => b.Id, b => b.Name);
-            return roles;
         }
 
         /// <summary>
@@ -325,10 +324,7 @@ namespace EvviRel.BranchAuthorityManagement
 
         protected virtual async Task<BranchAuthorityConfigurationCacheItem> SetCacheAsync(string cacheKey, BranchAuthorityConfiguration? branchAuthority)
         {
-            BranchAuthorityConfiguration? value = branchAuthority != null
-                ? branchAuthority
-                : null;
-            var cacheItem = new BranchAuthorityConfigurationCacheItem(value);
+            var cacheItem = new BranchAuthorityConfigurationCacheItem(branchAuthority);
             await Cache.SetAsync(cacheKey, cacheItem, considerUow: true);
             return cacheItem;
         }
