@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security.Claims;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using EvviRel.BranchAuthority.Abstractions;
@@ -17,31 +18,29 @@ public class BranchAuthorityRoleClaims : IAbpDynamicClaimsPrincipalContributor, 
 {
   public async Task ContributeAsync(AbpClaimsPrincipalContributorContext context)
   {
-    if (context.ServiceProvider.GetService<ICurrentAuthorityBranch>() is not null)
+    if (context.ServiceProvider.GetService<ICurrentAuthorityBranch>() is { } currentAuthorityBranch)
     {
-      var currentAuthorityBranch = context.ServiceProvider.GetService<ICurrentAuthorityBranch>();
       var branchId = currentAuthorityBranch.Id;
-      string[] roles;
       var identity = context.ClaimsPrincipal.Identities.FirstOrDefault();
 
       if (!currentAuthorityBranch.IsAvailable)
       {
         // Without an available branch, the branch comes from the "BranchId" claim; an unparsable
         // or absent claim leaves the original Id.
-        if (System.Guid.TryParse(identity.Claims.FirstOrDefault(x => x.Type == "BranchId")?.Value, out var g))
+        if (Guid.TryParse(identity.Claims.FirstOrDefault(x => x.Type == "BranchId")?.Value, out var claimBranchId))
         {
-          branchId = g;
-        };
-      };
+          branchId = claimBranchId;
+        }
+      }
       // Without a branch or a user id (a client's token) the role claims stay as they are.
       if (!branchId.HasValue || identity.FindUserId() is null)
       {
         return;
-      };
+      }
 
 
-      var repo = context.GetRequiredService<IBranchAuthorityStore>();
-      roles = await repo.GetUserBranchRolesAsync(identity.FindUserId().Value, branchId.Value);
+      var branchAuthorityStore = context.GetRequiredService<IBranchAuthorityStore>();
+      var roles = await branchAuthorityStore.GetUserBranchRolesAsync(identity.FindUserId().Value, branchId.Value);
 
 
       // A branch administrator in the empty branch with no branch roles returns here, keeping the
@@ -50,24 +49,24 @@ public class BranchAuthorityRoleClaims : IAbpDynamicClaimsPrincipalContributor, 
       {
         if (BranchAuthorityAdmin.IsAdmin(identity?.FindFirst(AbpClaimTypes.UserName)?.Value))
         {
-          if (roles is null || roles is not null && roles.Count() == 0)
+          if (roles is null || roles.Length == 0)
           {
             return;
-          };
-        };
-      };
+          }
+        }
+      }
 
       // All role claims are cleared first, so only branch roles remain.
-      identity.RemoveAll("http://schemas.microsoft.com/ws/2008/06/identity/claims/role");
+      identity.RemoveAll(ClaimTypes.Role);
 
       // Distinct keeps duplicate roles from adding repeated claims. A user with no entry for the
       // branch gets no role claims.
       foreach (var role in roles?.Distinct() ?? Enumerable.Empty<string>())
       {
-        identity.AddClaim(new System.Security.Claims.Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", role));
-      };
+        identity.AddClaim(new Claim(ClaimTypes.Role, role));
+      }
 
-    };
+    }
 
   }
 }

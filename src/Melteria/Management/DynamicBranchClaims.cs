@@ -15,21 +15,19 @@ public class DynamicBranchClaims : IAbpDynamicClaimsPrincipalContributor, ITrans
 {
   public Task ContributeAsync(AbpClaimsPrincipalContributorContext context)
   {
-    if (context.ServiceProvider.GetService<ICurrentAuthorityBranch>() is not null)
+    if (context.ServiceProvider.GetService<ICurrentAuthorityBranch>() is { } currentAuthorityBranch)
     {
-      var holder = context.ClaimsPrincipal
-                                     .Identities.FirstOrDefault();
+      var identity = context.ClaimsPrincipal.Identities.FirstOrDefault();
 
-      var branchId = context.ServiceProvider
-                            .GetService<ICurrentAuthorityBranch>().Id;
+      var branchId = currentAuthorityBranch.Id;
 
       // Removing the old claim first keeps exactly one "BranchId" claim, so the later lookup by
       // FindFirst or FirstOrDefault sees the current branch.
-      holder.TryRemoveClaim(holder.FindFirst("BranchId"));
+      identity.TryRemoveClaim(identity.FindFirst("BranchId"));
 
       // A null Id becomes an empty claim value, which does not parse as a Guid.
-      holder.AddClaim(new Claim("BranchId", context.ServiceProvider.GetRequiredService<ICurrentAuthorityBranch>().Id.ToString()));
-    };
+      identity.AddClaim(new Claim("BranchId", branchId.ToString()));
+    }
 
     return Task.CompletedTask;
   }
